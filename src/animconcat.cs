@@ -1054,7 +1054,7 @@ namespace AnimConcatDriver
                 ClipEntry CE = (ClipEntry)lstClipEntries[iIndex];
                 if (String.Compare(Path.GetFileNameWithoutExtension(strAnimFile) + ".clip", CE.ClipName, true) == 0)
                 {
-                    CE.ClipFiles.Add(Path.GetDirectoryName(strAnimFile) + "\\" + Path.GetFileNameWithoutExtension(strAnimFile) + ".clip");
+                    CE.ClipFiles.Add(Path.Combine(Path.GetDirectoryName(strAnimFile), Path.GetFileNameWithoutExtension(strAnimFile) + ".clip"));
                     return;
                 }
             }
@@ -1062,7 +1062,7 @@ namespace AnimConcatDriver
             //Add a new entry
             ClipEntry Entry = new ClipEntry();
             Entry.ClipName = Path.GetFileNameWithoutExtension(strAnimFile) + ".clip";
-            Entry.ClipFiles.Add(Path.GetDirectoryName(strAnimFile) + "\\" + Path.GetFileNameWithoutExtension(strAnimFile) + ".clip");
+            Entry.ClipFiles.Add(Path.Combine(Path.GetDirectoryName(strAnimFile), Path.GetFileNameWithoutExtension(strAnimFile) + ".clip"));
             lstClipEntries.Add(Entry);
         }
         
