@@ -61,17 +61,35 @@ namespace AnimConcatDriver
         {
             AnimRun AR = (AnimRun)run;
             
-            if (this.ProcessRun(AR, this.OutputFolder) == false)
+            try
+            {
+                if (this.ProcessRun(AR, this.OutputFolder) == false)
+                    this.ProcessRunsSuccess = false;
+            }
+            catch (Exception ex)
+            {
+                // An exception left on a worker thread would end the whole process, so it fails
+                // the job as Process's own catch does.
+                lgLog.LogLine("**EXCEPTION** : " + ex.Message);
                 this.ProcessRunsSuccess = false;
+            }
         }
 
         public void ProcessClipThread(object clip)
         {
             ClipEntry CE = (ClipEntry)clip;
-            int iResult = ConcatClip(CE, this.OutputFolder);
+            try
+            {
+                int iResult = ConcatClip(CE, this.OutputFolder);
 
-            if (iResult == -1)
+                if (iResult == -1)
+                    this.ProcessRunsSuccess = false;
+            }
+            catch (Exception ex)
+            {
+                lgLog.LogLine("**EXCEPTION** : " + ex.Message);
                 this.ProcessRunsSuccess = false;
+            }
         }
         
         /// <summary>
@@ -101,8 +119,9 @@ namespace AnimConcatDriver
                     {
                         string innerText = innerReader.ReadInnerXml();
                         // Replace removes every occurrence of the extension text, not only the one
-                        // at the end of the name.
-                        innerText = innerText.Replace(Path.GetExtension(innerText), "");
+                        // at the end of the name. A name without an extension is kept as it is.
+                        if (Path.HasExtension(innerText))
+                            innerText = innerText.Replace(Path.GetExtension(innerText), "");
                         stringList.Add(innerText);
                     }
                 }
@@ -181,7 +200,7 @@ namespace AnimConcatDriver
                     strOutputFolder += "/";
                 }
 
-                if (folderList.Length < 2)
+                if (Array.FindAll(folderList, strFolder => strFolder.Replace(" ", "") != String.Empty).Length < 2)
                 {
                     lgLog.LogLine("ERROR: 2 or more folders must be specified");
                     lgLog.CloseFile();
@@ -199,6 +218,7 @@ namespace AnimConcatDriver
                 if (RunP4Command("sync", strOutputFolder, "", "...") == false)
                 {
                     lgLog.LogLine("ERROR: Unable to synchronize " + strOutputFolder + "\\... to the latest.");
+                    lgLog.CloseFile();
                     return -1;
                 }
 
@@ -536,7 +556,7 @@ namespace AnimConcatDriver
             LogRunOperations(arRun);
             // A two-entry run needs only the initial combine. Longer runs append the rest one by
             // one. Every run has at least 2 operations because Process rejects fewer than two
-            // folders.
+            // folders. An empty anim from any step means that a concat step failed.
             if (arRun.Operations.Count == 2)
             {
                 String strAnim = CreateInitialAnim((string)arRun.Operations[0], (string)arRun.Operations[1]);
@@ -568,6 +588,10 @@ namespace AnimConcatDriver
                     }
                     File.Delete(strAnim);
                 }
+                else
+                {
+                    return false;
+                }
             }
             else
             {
@@ -578,10 +602,9 @@ namespace AnimConcatDriver
                     {
                         strAnim = AppendOperation(strAnim, arRun.Operations[iIndex].ToString());
                         // An empty result means a concat step failed and was logged. The run
-                        // returns true here, so this failure does not set ProcessRunsSuccess to
-                        // false.
+                        // returns false, so this failure sets ProcessRunsSuccess to false.
                         if (strAnim == String.Empty)
-                            return true;
+                            return false;
                     }
                     if (arRun.AnimName.Contains("_face"))
                     {
@@ -607,6 +630,10 @@ namespace AnimConcatDriver
                     }
                     File.Delete(strAnim);
                 }
+                else
+                {
+                    return false;
+                }
             }
             return true;
         }
@@ -628,11 +655,11 @@ namespace AnimConcatDriver
                 String strOutput = String.Empty;
 
                 if (RunProcess(this.strAnimConcatPath,
-                               "-anims=" + strAnim +
+                               "-anims=\"" + strAnim + "\"" +
                                " -leadin=" + strOperation1 +
                                " -overlap=0" +
-                               " -out=" + strResultAnim +
-                               " " + "–absolutemover -superset -ulog -output",
+                               " -out=\"" + strResultAnim + "\"" +
+                               " " + "-absolutemover -superset -ulog -output",
                                out strOutput,
                                true))
                 {
@@ -653,11 +680,11 @@ namespace AnimConcatDriver
                 String strOutput = String.Empty;
 
                 if (RunProcess(this.strAnimConcatPath,
-                               "-anims=" + strAnim +
+                               "-anims=\"" + strAnim + "\"" +
                                " -leadout=" + strOperation2 +
                                " -overlap=0" +
-                               " -out=" + strResultAnim +
-                               " " + "–absolutemover -superset -ulog -output",
+                               " -out=\"" + strResultAnim + "\"" +
+                               " " + "-absolutemover -superset -ulog -output",
                                out strOutput,
                                true))
                 {
@@ -676,11 +703,11 @@ namespace AnimConcatDriver
                 String strOutput = String.Empty;
 
                 if (RunProcess(this.strAnimConcatPath,
-                               "-anims=" + strAnim1 +
-                               "," + strAnim2 +
+                               "-anims=\"" + strAnim1 +
+                               "," + strAnim2 + "\"" +
                                " -overlap=0" +
-                               " -out=" + strResultAnim +
-                               " " + "–absolutemover -superset -ulog -output",
+                               " -out=\"" + strResultAnim + "\"" +
+                               " " + "-absolutemover -superset -ulog -output",
                                out strOutput,
                                true))
                 {
@@ -710,11 +737,11 @@ namespace AnimConcatDriver
                 String strOutput = String.Empty;
 
                 if (RunProcess(this.strAnimConcatPath,
-                               "-anims=" + strCurrentAnim +
+                               "-anims=\"" + strCurrentAnim + "\"" +
                                " -leadout=" + fPaddedFloat.ToString() +
                                " -overlap=0" +
-                               " -out=" + strResultAnim +
-                               " " + "–absolutemover -superset -ulog -output",
+                               " -out=\"" + strResultAnim + "\"" +
+                               " " + "-absolutemover -superset -ulog -output",
                                 out strOutput,
                                 true))
                 {
@@ -731,11 +758,11 @@ namespace AnimConcatDriver
                 String strOutput = String.Empty;
 
                 if (RunProcess(this.strAnimConcatPath,
-                               "-anims=" + strCurrentAnim +
-                               "," + strAnim +
+                               "-anims=\"" + strCurrentAnim +
+                               "," + strAnim + "\"" +
                                " -overlap=0" +
-                               " -out=" + strResultAnim +
-                               " " + "–absolutemover -superset -ulog -output",
+                               " -out=\"" + strResultAnim + "\"" +
+                               " " + "-absolutemover -superset -ulog -output",
                                out strOutput,
                                true))
                 {
@@ -870,6 +897,7 @@ namespace AnimConcatDriver
 
                 }
             }
+            xmlReader.Close();
             return lstValidAnimNames;
         }
 
@@ -926,7 +954,7 @@ namespace AnimConcatDriver
         /// <summary>
         /// Collects the anims of each folder. Top-level anims are kept only when named in the
         /// folder's cut file. Every anim in the faces subfolder is taken without that check. Blank
-        /// entries are skipped, but they still count toward the two-folder minimum.
+        /// entries are skipped, and Process does not count them toward the two-folder minimum.
         /// </summary>
         public bool ProcessFolders(String[] folderList)
         {
@@ -1119,7 +1147,7 @@ namespace AnimConcatDriver
             ProcessClipEntry(ceClip);
 
             ArrayList lstTempFiles = new ArrayList();
-            String strClips = "-clips=";
+            String strClips = "-clips=\"";
             for (int iIndex = 0; iIndex < ceClip.ClipFiles.Count; ++iIndex)
             {
                 String strFile = (string)ceClip.ClipFiles[iIndex];
@@ -1140,8 +1168,8 @@ namespace AnimConcatDriver
                     return -1;
                 }
 
-                strClips += " -out=" + Path.Combine(strOutputFolder, "faces", ceClip.ClipName) +
-                            " " + "-ulog -output";
+                strClips += "\" -out=\"" + Path.Combine(strOutputFolder, "faces", ceClip.ClipName) +
+                            "\" " + "-ulog -output";
             }
             else
             {
@@ -1150,8 +1178,8 @@ namespace AnimConcatDriver
                     return -1;
                 }
 
-                strClips += " -out=" + Path.Combine(strOutputFolder, ceClip.ClipName) +
-                            " " + "-ulog -output";
+                strClips += "\" -out=\"" + Path.Combine(strOutputFolder, ceClip.ClipName) +
+                            "\" " + "-ulog -output";
             }
 
             String strOutput = String.Empty; 
@@ -1185,7 +1213,8 @@ namespace AnimConcatDriver
             for (int iIndex = 0; iIndex < this.lstClipEntries.Count; ++iIndex)
             {
                 ClipEntry ce = (ClipEntry)lstClipEntries[iIndex];
-                ConcatClip(ce, strOutputFolder);
+                if (ConcatClip(ce, strOutputFolder) == -1)
+                    return -1;
             }
             return 0;
         }
@@ -1212,9 +1241,11 @@ namespace AnimConcatDriver
             String strOutput = String.Empty;
 
             if (RunProcess(this.strCutXMLConcatPath,
-                           "-cutlistFile=" + strTempFile +
-                           " -outputDir=" + strOutputFolder +
-                           " -audioFile=" + strAudio +
+                           "-cutlistFile=\"" + strTempFile + "\"" +
+                           // A backslash before the closing quote is doubled so that it does not
+                           // escape the quote.
+                           " -outputDir=\"" + strOutputFolder + (strOutputFolder.EndsWith("\\") ? "\\" : "") + "\"" +
+                           " -audioFile=\"" + strAudio + "\"" +
                            " -ulog -output -hidealloc -external" +
                            " -sectionMethod=" + iSectionMethod +
                            " -sectionDuration=" + iSectionDuration,
@@ -1305,7 +1336,8 @@ namespace AnimConcatDriver
                 // list was built.
                 if (!lstEveryPossibleAnim.Contains(strFile) &&
                     !strFile.Contains(".cutsub") &&
-                    !strFile.Contains(".lightxml"))
+                    !strFile.Contains(".lightxml") &&
+                    strFile != "data.cutxml" && strFile != "data_stream.cutxml")
                 {
                     RunP4Command("delete", strPath, "", strFile);
                 }
@@ -1393,10 +1425,12 @@ namespace AnimConcatDriver
                         // The cast through float drops precision beyond single precision before
                         // the value is stored as a double.
                         fDuration = (float)(fPaddedFloat);
+                        sr.Close();
                         return true;
                     }
                 }
             }
+            sr.Close();
             fDuration = 0.0f;
             return false;
         }
@@ -1490,10 +1524,12 @@ namespace AnimConcatDriver
                         lgLog.LogLine("ERROR: Executing " + strExe +
                                       " " + strArguments +
                                       "\n" + strOutput);
+                        process.Close();
                         return false;
                     }
                 }
                 // With bWaitForExit false, true only means the process started.
+                process.Close();
                 return true;
             }
              catch (System.ComponentModel.Win32Exception ex)

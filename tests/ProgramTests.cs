@@ -13,9 +13,10 @@ namespace AnimConcatDriver.Tests
     {
         private static readonly string strRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         /// <summary>
-        /// The run deletes inputs under the temp folder, where a checkout may lie too.
+        /// The run deletes inputs under the temp folder, where a checkout may lie too. The space in
+        /// the name reaches every path that the tools are given.
         /// </summary>
-        private static readonly string strWork = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "animconcatdriver-tests");
+        private static readonly string strWork = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "animconcatdriver tests");
         private static readonly string strOut = Path.Combine(strWork, "out");
         private static readonly string strLog = Path.Combine(strRoot, "stubs/tools/logs/cutscene/process/animconcatdriver.ulog");
 
@@ -62,12 +63,15 @@ namespace AnimConcatDriver.Tests
                 "<cutfile>\n<fTotalDuration value=\"" + strDuration + "\"/>\n<pCutsceneObjects>" + strObjects + "</pCutsceneObjects>\n</cutfile>\n");
         }
 
+        /// <summary>
+        /// Writes a concat list of the given part file names; an empty name stays blank.
+        /// </summary>
         private static string List(params string[] parts)
         {
             string strItems = "";
             foreach (string strPart in parts)
             {
-                strItems += "<Item><filename>" + Path.Combine(strWork, strPart) + ".cutpart</filename></Item>";
+                strItems += "<Item><filename>" + (strPart == "" ? "" : Path.Combine(strWork, strPart)) + "</filename></Item>";
             }
             string strList = Path.Combine(strWork, "list.xml");
             File.WriteAllText(strList, "<concatList><path>" + strOut + "</path><audio>intro.wav</audio><parts>" + strItems +
@@ -109,7 +113,7 @@ namespace AnimConcatDriver.Tests
         {
             TwoParts();
 
-            Assert.Equal(0, Main(List("introA", "introB")));
+            Assert.Equal(0, Main(List("introA.cutpart", "introB")));
 
             Assert.Equal("introA Player anim\nintroB Player anim\n", Output("Player.anim"));
             Assert.Equal("introA Player clip\nintroB Player clip\n", Output("Player.clip"));
@@ -129,26 +133,49 @@ namespace AnimConcatDriver.Tests
             Part("introB", "2");
             Part("introC", "3.5");
 
-            Assert.Equal(0, Main(List("introA", "introB", "introC")));
+            Assert.Equal(0, Main(List("introA.cutpart", "introB.cutpart", "introC.cutpart")));
 
             Assert.Equal("introA Solo anim\npad 5.5\n", Output("Solo.anim"));
+
+            // The first combine, then the append of the third part's anim, fails when its temp
+            // output name is taken.
+            Part("introC", "3.5", "Solo");
+            foreach (string strName in new string[] { "animconcatdriver00000.anim", "animconcatdriver00001.anim" })
+            {
+                string strTaken = Path.Combine(Path.GetTempPath(), strName);
+                Directory.CreateDirectory(strTaken);
+                try
+                {
+                    Assert.Equal(-1, Main(List("introA.cutpart", "introB.cutpart", "introC.cutpart")));
+                }
+                finally
+                {
+                    Directory.Delete(strTaken);
+                }
+                Assert.Contains("ERROR: Executing", File.ReadAllText(strLog));
+            }
         }
 
         [Fact]
         public void FailuresReturnMinusOneAndLogTheirError()
         {
             TwoParts();
-            Assert.Equal(-1, Main(List("introA")));
+            Assert.Equal(-1, Main(List("introA.cutpart", "")));
             Assert.Contains("ERROR: 2 or more folders must be specified", File.ReadAllText(strLog));
 
             File.Move(Path.Combine(strWork, "introB/Player.clip"), Path.Combine(strWork, "Player.clip"));
-            Assert.Equal(-1, Main(List("introA", "introB")));
+            Assert.Equal(-1, Main(List("introA.cutpart", "introB.cutpart")));
             Assert.Contains("ERROR: Clip file does not exist: " + Path.Combine(strWork, "introB/Player.clip"), File.ReadAllText(strLog));
 
             File.Move(Path.Combine(strWork, "Player.clip"), Path.Combine(strWork, "introB/Player.clip"));
-            Assert.Equal(0, Main(List("introA", "introB")));
+            File.WriteAllText(Path.Combine(strOut, "faces"), "");
+            Assert.Equal(-1, Main(List("introA.cutpart", "introB.cutpart")));
+            Assert.Contains("**EXCEPTION** : ", File.ReadAllText(strLog));
+
+            File.Delete(Path.Combine(strOut, "faces"));
+            Assert.Equal(0, Main(List("introA.cutpart", "introB.cutpart")));
             File.SetAttributes(Path.Combine(strOut, "Player.anim"), FileAttributes.ReadOnly);
-            Assert.Equal(-1, Main(List("introA", "introB")));
+            Assert.Equal(-1, Main(List("introA.cutpart", "introB.cutpart")));
             Assert.Contains("ERROR: File is read-only: " + Path.Combine(strOut, "Player.anim"), File.ReadAllText(strLog));
         }
 
@@ -165,7 +192,7 @@ namespace AnimConcatDriver.Tests
                 "edit " + strOut + "/Player.anim\ndelete " + strOut + "/Sports_Car.anim\nedit " + strOut + "/Stale.anim\n");
             Environment.SetEnvironmentVariable("P4ROOT", strP4Root);
 
-            Assert.Equal(0, Main(List("introA", "introB"), "-perforce"));
+            Assert.Equal(0, Main(List("introA.cutpart", "introB.cutpart"), "-perforce"));
 
             string[] opened = File.ReadAllLines(Path.Combine(strP4Root, "opened.txt"));
             Array.Sort(opened, StringComparer.Ordinal);
