@@ -3,12 +3,12 @@ using System.Collections;
 namespace AnimConcatDriver
 {
     /// <summary>
-    /// One output file together with the ordered animation files that are joined to make it.
+    /// One cut folder: its cut file together with the animation files found in it.
     /// </summary>
     class AnimConcatEntry
     {
         /// <summary>
-        /// Header file where the cut file is to be saved.
+        /// Path of the folder's cut file, data_stream.cutxml.
         /// </summary>
         private string strCutFile = string.Empty;
         public string CutFile

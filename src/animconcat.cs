@@ -884,10 +884,10 @@ namespace AnimConcatDriver
                 while (subXMLReader.ReadToFollowing("cName"))
                 {
                     String strInnerText = subXMLReader.ReadInnerXml();
-                    int iSemiColonIndex = strInnerText.IndexOf(":");
-                    if (iSemiColonIndex != -1)
+                    int iColonIndex = strInnerText.IndexOf(":");
+                    if (iColonIndex != -1)
                     {
-                        String strSubString = strInnerText.Substring(0, iSemiColonIndex);
+                        String strSubString = strInnerText.Substring(0, iColonIndex);
                         lstValidAnimNames.Add(strSubString);
                     }
                     else
@@ -1418,13 +1418,13 @@ namespace AnimConcatDriver
                     int iEndNumeric = str.IndexOf("\"", iStartNumeric + 1);
 
                     String strTimeValue = str.Substring(iStartNumeric + 1, iEndNumeric - iStartNumeric - 1);
-                    double fPaddedFloat = 0.0f;
+                    double fTimeValue = 0.0f;
 
-                    if (Double.TryParse(strTimeValue, out fPaddedFloat))
+                    if (Double.TryParse(strTimeValue, out fTimeValue))
                     {
                         // The cast through float drops precision beyond single precision before
                         // the value is stored as a double.
-                        fDuration = (float)(fPaddedFloat);
+                        fDuration = (float)(fTimeValue);
                         sr.Close();
                         return true;
                     }
