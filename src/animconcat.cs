@@ -432,9 +432,6 @@ namespace AnimConcatDriver
             {
                 lgLog.LogLine("DEBUG: P4 " + strCommand + ", " + strLongFilename);
 
-                String strFile = Path.Combine(strOutputFolder, strAdditionalFolder);
-                strFile = Path.Combine(strFile, strFilename);
-
                 // A single P4 connection is shared by all worker threads. Setting CWD and running
                 // the command have to happen under the same lock, or one thread could change the
                 // directory under another.
@@ -442,7 +439,7 @@ namespace AnimConcatDriver
                 {
                     m_P4.Connect();
                     m_P4.CWD = strOutputFolder;
-                    p4RS = m_P4.Run(strCommand, GenerateCommands(strArgs, strFile));
+                    p4RS = m_P4.Run(strCommand, GenerateCommands(strArgs, strLongFilename));
                 }
             }
             catch (Exception ex)
@@ -789,14 +786,7 @@ namespace AnimConcatDriver
         }
         bool RunEntryIsPadded(String strRunEntry, out double dPadding)
         {
-            double fPaddedFloat = 0.0f;
-            if (Double.TryParse(strRunEntry, out fPaddedFloat))
-            {
-                dPadding = fPaddedFloat;
-                return true;
-            }
-            dPadding = 0.0f;
-            return false;
+            return Double.TryParse(strRunEntry, out dPadding);
         }
 
         void CompressRuns()
@@ -1326,7 +1316,7 @@ namespace AnimConcatDriver
                 // visited too. They contain no ".anim", so nothing more is added after them.
                 if (lstEveryPossibleAnim[iIndex].ToString().Contains(".anim"))
                 {
-                    lstEveryPossibleAnim.Add((string)lstEveryPossibleAnim[iIndex].ToString().Replace(".anim", ".clip"));
+                    lstEveryPossibleAnim.Add(lstEveryPossibleAnim[iIndex].ToString().Replace(".anim", ".clip"));
                 }
             }
 
